@@ -4,6 +4,8 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Options;
 
+using RedWood.Core.Compliance.Masking;
+
 namespace PriroTec.Mcp.Logging.Extensions;
 
 public static class ServiceCollectionExtensions
@@ -26,7 +28,9 @@ public static class ServiceCollectionExtensions
         }
         // TryAdd keeps a registration the caller already made; the interceptor is a singleton, so
         // its reflection scan runs only once.
+        services.TryAddSingleton<SensitivePatternMasker>();
         services.TryAddSingleton<McpSensitiveToolInterceptor>();
+        services.AddHttpLogging();
         services.AddHttpLoggingInterceptor<McpSensitiveToolInterceptor>();
         return services;
     }
