@@ -131,13 +131,13 @@ public sealed class McpSensitiveToolInterceptor : IHttpLoggingInterceptor
         return false;
     }
 
-    public ValueTask OnRequestAsync(HttpLoggingInterceptorContext logContext)
+    public async ValueTask OnRequestAsync(HttpLoggingInterceptorContext logContext)
     {
         // Requests outside the /mcp path segment are left alone; the same check is repeated in
         // OnResponseAsync.
         if (!logContext.HttpContext.Request.Path.StartsWithSegments("/mcp"))
         {
-            return ValueTask.CompletedTask;
+            return;
         }
 
         var reqId = logContext.HttpContext.TraceIdentifier;
@@ -159,7 +159,46 @@ public sealed class McpSensitiveToolInterceptor : IHttpLoggingInterceptor
         // and reports a duration of 0 if it is missing.
         logContext.HttpContext.Items["mcp_req_start"] = Stopwatch.GetTimestamp();
 
-        return ValueTask.CompletedTask;
+        // The body is read here, before the endpoint, and rewound so that the endpoint still reads
+        // it whole; the raw text is the snapshot that BuildMaskedRequestBodyAsync prefers.
+        var request = logContext.HttpContext.Request;
+        request.EnableBuffering();
+        using var reader = new StreamReader(request.Body, System.Text.Encoding.UTF8, true, -1, true);
+        var raw = await reader.ReadToEndAsync().ConfigureAwait(false);
+        request.Body.Position = 0;
+        logContext.HttpContext.Items[McpLoggingContextKeys.RequestBodySnapshotItemKey] = raw;
+
+        if (ReadToolCallName(raw) is { } toolName)
+        {
+            logContext.HttpContext.Items["mcp_tool_name"] = toolName;
+        }
+    }
+
+    /// <summary>
+    /// The params.name of a JSON-RPC "tools/call" message, or of the first one in a batch; null
+    /// when the body is no such message or no JSON at all.
+    /// </summary>
+    private static string? ReadToolCallName(string rawBody)
+    {
+        try
+        {
+            var node = JsonNode.Parse(rawBody);
+            IEnumerable<JsonNode?> messages = node is JsonArray batch ? batch : [node];
+            foreach (var message in messages)
+            {
+                if (message is JsonObject obj
+                    && obj["method"] is JsonValue method && method.TryGetValue<string>(out var m) && m == "tools/call")
+                {
+                    return (obj["params"] as JsonObject)?["name"] is JsonValue name && name.TryGetValue<string>(out var n) ? n : null;
+                }
+            }
+        }
+        catch (JsonException)
+        {
+            // Not JSON: the tool name stays unset and the request goes on untouched.
+        }
+
+        return null;
     }
 
     public async ValueTask OnResponseAsync(HttpLoggingInterceptorContext logContext)

@@ -5,9 +5,12 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.TestHost;
+using Microsoft.Extensions.Compliance.Classification;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Testing;
+
+using ModelContextProtocol.Server;
 
 using PriroTec.Mcp.Logging.Extensions;
 
@@ -53,16 +56,42 @@ public class InterceptorTests
     [Fact]
     public async Task McpRequestGivesOneLineWithoutBody_OtherPathsNone()
     {
+        string? echoed = null;
         var records = await PostAsync("/mcp", LoginBody, request: m =>
         {
             m.Headers.Add("X-Client", "cursor");
             m.Headers.Add("X-Actor-Role", "admin");
-        });
+        }, echo: e => echoed = e);
 
         var line = Assert.Single(records);
         Assert.Equal(LogLevel.Information, line.Level);
-        Assert.Matches(@"REQ:\S+ CLIENT:cursor ACTOR:admin TOOL:\S+ DURATION:\d+\.\d\dms STATUS:200$", line.Message);
+        Assert.Matches(@"REQ:\S+ CLIENT:cursor ACTOR:admin TOOL:login DURATION:\d+\.\d\dms STATUS:200$", line.Message);
+        Assert.Equal(LoginBody, echoed);
         Assert.Empty(await PostAsync("/other", LoginBody));
+    }
+
+    [Fact]
+    public async Task NonJsonBodyLeavesToolUnknownAndReachesEndpoint()
+    {
+        string? echoed = null;
+        var records = await PostAsync("/mcp", "not json", echo: e => echoed = e);
+
+        Assert.Contains("TOOL:unknown DURATION:", Assert.Single(records).Message);
+        Assert.Equal("not json", echoed);
+    }
+
+    [Theory]
+    [InlineData(400, false, LogLevel.Error)]
+    [InlineData(200, true, LogLevel.Information)]
+    public async Task BodyIsLoggedMaskedOnFailureOrWhenAlwaysSet(int status, bool always, LogLevel level)
+    {
+        var records = await PostAsync("/mcp", LoginBody, status, o => o.AlwaysLogMaskedRequestBody = always);
+
+        var line = Assert.Single(records);
+        Assert.Equal(level, line.Level);
+        Assert.Contains($"STATUS:{status} BODY:", line.Message);
+        Assert.Contains("\"password\":\"[REDACTED]\"", line.Message);
+        Assert.DoesNotContain("hunter2", line.Message);
     }
 
     [Theory]
@@ -82,4 +111,37 @@ public class InterceptorTests
 
         Assert.EndsWith(expectedEnd, Assert.Single(records).Message);
     }
+
+    [Theory]
+    [InlineData(true, false, "\"pin\":\"[REDACTED]\"")]
+    [InlineData(true, true, "\"pin\":\"[REDACTED]\"")]
+    [InlineData(false, false, "\"pin\":\"1234\"")]
+    public async Task ClassifiedToolArgumentIsRedacted(bool classified, bool batch, string expectedPin)
+    {
+        var call = """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"unlock","arguments":{"card":"4111","pin":"1234"}}}""";
+        var body = batch ? $$"""[{"jsonrpc":"2.0","method":"notifications/initialized"},{{call}}]""" : call;
+
+        var records = await PostAsync("/mcp", body, 400, o =>
+        {
+            o.ToolAssemblies.Add(typeof(CardTools).Assembly);
+            o.SensitiveClassifications.Add(classified ? PinAttribute.Pin : new DataClassification("test", "other"));
+        });
+
+        var line = Assert.Single(records).Message;
+        Assert.Contains("TOOL:unlock", line);
+        Assert.Contains(expectedPin, line);
+        Assert.Contains("\"card\":\"4111\"", line);
+    }
+}
+
+public sealed class PinAttribute() : DataClassificationAttribute(Pin)
+{
+    public static readonly DataClassification Pin = new("test", "pin");
+}
+
+[McpServerToolType]
+public sealed class CardTools
+{
+    [McpServerTool(Name = "unlock")]
+    public string Unlock(string card, [Pin] string pin) => card;
 }
