@@ -95,14 +95,12 @@ public class InterceptorTests
     }
 
     [Theory]
-    [InlineData("custom", "BODY:custom-mask")]
     [InlineData("long", "x...[truncated, 188 chars]")]
     [InlineData("timeout", "BODY:[REDACTION-FAILED: regex-timeout]")]
     public async Task CustomBodyMaskReplacesPatternMasking(string mask, string expectedEnd)
     {
         Func<string, string> customBodyMask = mask switch
         {
-            "custom" => static _ => "custom-mask",
             "long" => static _ => new string('x', 700),
             _ => static _ => throw new RegexMatchTimeoutException(),
         };

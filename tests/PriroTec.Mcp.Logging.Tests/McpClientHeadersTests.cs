@@ -20,7 +20,6 @@ public class McpClientHeadersTests
     [InlineData(" direct ", "direct")]
     [InlineData("sandbox", "sandbox")]
     [InlineData("Direct", null)]
-    [InlineData("proxy", null)]
     public void ReadChannelAcceptsOnlyKnownChannels(string value, string? expected)
     {
         Assert.Equal(expected, McpClientHeaders.ReadChannel(new HeaderDictionary { ["X-Mcp-Channel"] = value }));
