@@ -74,15 +74,14 @@ public sealed class McpSensitiveToolInterceptor : IHttpLoggingInterceptor
                     continue;
                 }
 
-                foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance).Where(m => m.GetCustomAttribute<McpServerToolAttribute>() is not null))
+                foreach (var method in type.GetMethods(BindingFlags.Public | BindingFlags.Instance | BindingFlags.Static).Where(m => m.GetCustomAttribute<McpServerToolAttribute>() is not null))
                 {
                     var attr = method.GetCustomAttribute<McpServerToolAttribute>();
-                    // Tools without an explicit Name are skipped, because the map is keyed by that
-                    // name.
-                    if (attr?.Name is null)
-                    {
-                        continue;
-                    }
+                    // A tool without an explicit Name is keyed by the name that the SDK itself derives
+                    // from the method, as clients call it (GetWeatherAsync becomes get_weather).
+                    var toolName = attr?.Name ?? (method.IsStatic
+                        ? McpServerTool.Create(method, (object?)null)
+                        : McpServerTool.Create(method, static _ => null!)).ProtocolTool.Name;
 
                     var sensitiveProps = method.GetParameters()
                         .Where(p => IsSensitiveParameter(p, classSet))
@@ -94,13 +93,13 @@ public sealed class McpSensitiveToolInterceptor : IHttpLoggingInterceptor
                     {
                         // When two methods declare the same tool name, their sensitive argument
                         // sets are merged.
-                        if (map.TryGetValue(attr.Name, out var existing))
+                        if (map.TryGetValue(toolName, out var existing))
                         {
                             existing.UnionWith(sensitiveProps);
                         }
                         else
                         {
-                            map[attr.Name] = sensitiveProps;
+                            map[toolName] = sensitiveProps;
                         }
                     }
                 }

@@ -114,9 +114,10 @@ public class InterceptorTests
     [InlineData(true, false, "\"pin\":\"[REDACTED]\"")]
     [InlineData(true, true, "\"pin\":\"[REDACTED]\"")]
     [InlineData(false, false, "\"pin\":\"1234\"")]
-    public async Task ClassifiedToolArgumentIsRedacted(bool classified, bool batch, string expectedPin)
+    [InlineData(true, false, "\"pin\":\"[REDACTED]\"", "reset_pin")]
+    public async Task ClassifiedToolArgumentIsRedacted(bool classified, bool batch, string expectedPin, string tool = "unlock")
     {
-        var call = """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"unlock","arguments":{"card":"4111","pin":"1234"}}}""";
+        var call = """{"jsonrpc":"2.0","id":2,"method":"tools/call","params":{"name":"unlock","arguments":{"card":"4111","pin":"1234"}}}""".Replace("unlock", tool);
         var body = batch ? $$"""[{"jsonrpc":"2.0","method":"notifications/initialized"},{{call}}]""" : call;
 
         var records = await PostAsync("/mcp", body, 400, o =>
@@ -126,7 +127,7 @@ public class InterceptorTests
         });
 
         var line = Assert.Single(records).Message;
-        Assert.Contains("TOOL:unlock", line);
+        Assert.Contains($"TOOL:{tool}", line);
         Assert.Contains(expectedPin, line);
         Assert.Contains("\"card\":\"4111\"", line);
     }
@@ -141,5 +142,8 @@ public sealed class PinAttribute() : DataClassificationAttribute(Pin)
 public sealed class CardTools
 {
     [McpServerTool(Name = "unlock")]
-    public string Unlock(string card, [Pin] string pin) => card;
+    public static string Unlock(string card, [Pin] string pin) => card;
+
+    [McpServerTool]
+    public string ResetPin(string card, [Pin] string pin) => card;
 }
