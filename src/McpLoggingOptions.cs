@@ -26,5 +26,5 @@ public sealed class McpLoggingOptions
     /// İsteğe bağlı özel maskeleme. Verilirse <c>SensitivePatternMasker.Mask</c> yerine bu metodu çağırır.
     /// Örn: <c>static body => "[REDACTED]"</c> — tam body maskeleme.
     /// </summary>
-    public System.Func<string, string>? CustomBodyMask { get; set; }
+    public Func<string, string>? CustomBodyMask { get; set; }
 }

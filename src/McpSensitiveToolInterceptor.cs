@@ -253,7 +253,7 @@ public sealed class McpSensitiveToolInterceptor : IHttpLoggingInterceptor
         }
     }
 
-    private async Task<string> BuildMaskedRequestBodyAsync(Microsoft.AspNetCore.Http.HttpContext httpContext, string tool)
+    private async Task<string> BuildMaskedRequestBodyAsync(HttpContext httpContext, string tool)
     {
         try
         {
